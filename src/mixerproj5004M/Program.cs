@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+using mixerdev5004M.Forms;
+
+namespace mixerdev5004M
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new FormMX5004MMain());
+        }
+    }
+}
