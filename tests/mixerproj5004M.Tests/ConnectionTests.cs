@@ -29,5 +29,53 @@ namespace mixerproj5004M.Tests
             Assert.Contains("Cannot connect", Click("pictureBoxConnectState"));
             Assert.EndsWith("Disconnected", Form.Text);
         }
+   
+        [Fact]
+        public void ConnectionTypeSwitchesOnlyWhileDisconnected()
+        {
+            Assert.Null(Click("pictureBoxConnectType"));
+            Assert.Contains(" - USB /dev/ttyMX5004M-none - ", Form.Text);
+            Assert.Contains("Cannot connect", Click("pictureBoxConnectState"));
+            Assert.EndsWith("Disconnected", Form.Text);
+            Click("pictureBoxConnectType");
+            Connect();
+            Assert.Contains("Disconnect", Click("pictureBoxConnectType"));
+            Assert.Contains(" - NET 127.0.0.1:", Form.Text);
+        }
+
+        [Fact]
+        public void RefreshRereadsTheDevice()
+        {
+            Assert.Contains("No device", Click("pictureBoxRefresh"));
+            Connect();
+            Device.Registers["OUT.RES"] = "2";
+            Assert.Null(Click("pictureBoxRefresh"));
+            Assert.Equal("1920x1080 60Hz", Get<ComboBox>("comboBoxOutputResolution").Text);
+        }
+
+        [Fact]
+        public void InfoShowsModelFirmwareAndMac()
+        {
+            Assert.Contains("No device", Click("pictureBoxInfo"));
+            Connect();
+            string info = Click("pictureBoxInfo");
+            Assert.Contains("MX5004M", info);
+            Assert.Contains("1.00", info);
+            Assert.Contains("02:00:00:50:04:01", info);
+        }
+
+        [Fact]
+        public void TabsNeedAConnectionAndRereadTheDevice()
+        {
+            TabControl tabs = Get<TabControl>("tabControlFunction");
+            Assert.Contains("connect", Answer(() => tabs.SelectedIndex = 1));
+            Assert.Equal(0, tabs.SelectedIndex);
+            Connect();
+            Device.Registers["WIN.B.TEXT"] = "Camera";
+            Assert.Null(Answer(() => tabs.SelectedIndex = 1));
+            Assert.Equal("Camera", Get<TextBox>("textBoxCustomTextWin2").Text);
+            Click("pictureBoxIPConfigure");
+            Assert.Same(Get<TabPage>("tabPageNet"), tabs.SelectedTab);
+        }
     }
 }
