@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -76,6 +81,38 @@ namespace mixerproj5004M.Tests
             Assert.Equal("Camera", Get<TextBox>("textBoxCustomTextWin2").Text);
             Click("pictureBoxIPConfigure");
             Assert.Same(Get<TabPage>("tabPageNet"), tabs.SelectedTab);
+        }
+
+        [Fact]
+        public void ReadingTheDeviceWritesNothingBack()
+        {
+            // a device that records every request and only knows OUT.RES and the sources
+            Device.Stop();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            List<string> requests = new List<string>();
+            Task serve = Task.Run(() =>
+            {
+                using (TcpClient device = listener.AcceptTcpClient())
+                {
+                    StreamReader reader = new StreamReader(device.GetStream());
+                    StreamWriter writer = new StreamWriter(device.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    for (string line; (line = reader.ReadLine()) != null; )
+                    {
+                        lock (requests)
+                            requests.Add(line);
+                        writer.WriteLine(line == "GET OUT.RES" || line.EndsWith(".SRC") ? "OK 2" : "ERR unknown key");
+                    }
+                }
+            });
+            Connect();
+            Assert.Equal("1920x1080 60Hz", Get<ComboBox>("comboBoxOutputResolution").Text);
+            Assert.Equal("Source 3", Get<ComboBox>("comboBoxSourceWinD").Text);
+            Click("pictureBoxConnectState");
+            serve.Wait();
+            listener.Stop();
+            Assert.Contains("GET OUT.RES", requests);
+            Assert.DoesNotContain(requests, r => !r.StartsWith("GET "));
         }
     }
 }
