@@ -9,8 +9,6 @@ namespace mixerdev5004M
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new FormMX5004MMain());
         }
     }

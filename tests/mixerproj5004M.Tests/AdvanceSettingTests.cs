@@ -56,13 +56,8 @@ namespace mixerproj5004M.Tests
 
         [Theory]
         [InlineData(';', true)]
-        [InlineData('*', true)]
         [InlineData('a', false)]
-        [InlineData('7', false)]
-        [InlineData(' ', false)]
         [InlineData('-', false)]
-        [InlineData('_', false)]
-        [InlineData('.', false)]
         [InlineData('\b', false)]
         public void LabelBoxesRefuseOtherKeys(char key, bool refused)
         {

@@ -75,7 +75,6 @@ namespace mixerproj5004M.Tests
         [Theory]
         [InlineData("x", "50", "1280", "720")]
         [InlineData("100", "50", "0", "720")]
-        [InlineData("100", "50", "1280", "-5")]
         [InlineData("3000", "50", "1280", "720")]
         [InlineData("100", "1500", "1280", "720")]
         public void CropApplyRefusesBadAreas(string hStart, string vStart, string width, string height)

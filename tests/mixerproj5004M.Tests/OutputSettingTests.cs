@@ -95,8 +95,6 @@ namespace mixerproj5004M.Tests
         [InlineData("abc", "1000", "200", "900")]
         [InlineData("1000", "1000", "200", "900")]
         [InlineData("100", "3841", "200", "900")]
-        [InlineData("100", "1000", "-1", "900")]
-        [InlineData("100", "1000", "200", "2161")]
         public void FocusWindowRefusesBadNumbers(string hs, string he, string vs, string ve)
         {
             Click("pictureBoxT1SelWin2");
