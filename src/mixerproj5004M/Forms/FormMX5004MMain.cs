@@ -14,6 +14,7 @@ namespace mixerdev5004M.Forms
     {
         private const string WinKeys = "ABCD";
         private const int CanvasWidth = FrameControlContainer.CanvasWidth, CanvasHeight = FrameControlContainer.CanvasHeight;
+        private static readonly string[] AddressKeys = { "NET.IP", "NET.MASK", "NET.GW", "NET.DNS1", "NET.DNS2" };
         private static readonly string[] OutputResolutions = { "3840x2160 60Hz", "3840x2160 30Hz", "1920x1080 60Hz", "1920x1080 50Hz", "1280x720 60Hz" };
 
         // PAP1-PAP5: hs, he, vs, ve of windows A-D
@@ -143,6 +144,17 @@ namespace mixerdev5004M.Forms
             return wh.Length == 2 && int.TryParse(wh[0], out w) && int.TryParse(wh[1], out h) ? new Size(w, h) : Size.Empty;
         }
 
+        /// <summary>The signal size of the window's source; false, with a message, when the window has none.</summary>
+        private bool WindowSourceSize(int win, out Size size)
+        {
+            int source = GetInt("WIN." + WinKeys[win] + ".SRC");
+            bool hasSource = source >= 0 && source < 4;
+            size = hasSource ? SourceSize(source + 1) : Size.Empty;
+            if (!hasSource)
+                MessageBox.Show("Window " + WinKeys[win] + " has no source.", Text);
+            return hasSource;
+        }
+
         private void UpdateTitle()
         {
             Text = "Quad-View Video Processor - " + (usb ? "USB " + comPort : "NET " + deviceIP + ":" + devicePort)
@@ -198,10 +210,9 @@ namespace mixerdev5004M.Forms
 
                 IP_MODE_DHCP.Checked = comm.Get("NET.DHCP") == "1";
                 IP_MODE_Static.Checked = !IP_MODE_DHCP.Checked;
-                string[] keys = { "NET.IP", "NET.MASK", "NET.GW", "NET.DNS1", "NET.DNS2" };
-                for (int i = 0; i < keys.Length; i++)
+                for (int i = 0; i < AddressKeys.Length; i++)
                 {
-                    AddressControls[i].Text = comm.Get(keys[i]);
+                    AddressControls[i].Text = comm.Get(AddressKeys[i]);
                     AddressControls[i].Enabled = IP_MODE_Static.Checked;
                 }
                 _Text_MAC.Text = comm.Get("NET.MAC");
@@ -247,8 +258,7 @@ namespace mixerdev5004M.Forms
             deviceIP = ConfigurationManager.AppSettings["DeviceIP"] ?? "127.0.0.1";
             devicePort = int.Parse(ConfigurationManager.AppSettings["DevicePort"] ?? "5004");
             comPort = ConfigurationManager.AppSettings["ComPort"] ?? "COM3";
-            for (int i = 0; i < 4; i++)
-                winRect[i] = Rectangle.FromLTRB(PapLayouts[0][i, 0], PapLayouts[0][i, 2], PapLayouts[0][i, 1], PapLayouts[0][i, 3]);
+            SetPapLayout(PapLayouts[0]);
             ShowLayout();
             UpdateTitle();
         }
@@ -325,11 +335,15 @@ namespace mixerdev5004M.Forms
 
         private void pictureBoxPAPDef_Click(object sender, EventArgs e)
         {
-            int[,] layout = PapLayouts[Array.IndexOf(new[] { pictureBoxPAP1, pictureBoxPAP2, pictureBoxPAP3, pictureBoxPAP4, pictureBoxPAP5 }, sender)];
+            SetPapLayout(PapLayouts[Array.IndexOf(new[] { pictureBoxPAP1, pictureBoxPAP2, pictureBoxPAP3, pictureBoxPAP4, pictureBoxPAP5 }, sender)]);
+            SendLayout();
+        }
+
+        private void SetPapLayout(int[,] layout)
+        {
             for (int i = 0; i < 4; i++)
                 winRect[i] = Rectangle.FromLTRB(layout[i, 0], layout[i, 2], layout[i, 1], layout[i, 3]);
             order = "ABCD";
-            SendLayout();
         }
 
         private void pictureBoxPIPDef_Click(object sender, EventArgs e)
@@ -641,15 +655,10 @@ namespace mixerdev5004M.Forms
                 MessageBox.Show("Choose cells within the division.", Text);
                 return;
             }
-            string win = "WIN." + WinKeys[advanceWin];
-            int source = GetInt(win + ".SRC");
-            if (source < 0 || source > 3)
-            {
-                MessageBox.Show("Window " + WinKeys[advanceWin] + " has no source.", Text);
+            Size size;
+            if (!WindowSourceSize(advanceWin, out size))
                 return;
-            }
-            Size size = SourceSize(source + 1);
-            SetReg(win + ".CROP", (checkBoxWindowCropEnable.Checked ? 1 : 0) + "," + (hStart - 1) * size.Width / hDiv + "," + (vStart - 1) * size.Height / vDiv
+            SetReg("WIN." + WinKeys[advanceWin] + ".CROP", (checkBoxWindowCropEnable.Checked ? 1 : 0) + "," + (hStart - 1) * size.Width / hDiv + "," + (vStart - 1) * size.Height / vDiv
                 + "," + (hEnd - hStart + 1) * size.Width / hDiv + "," + (vEnd - vStart + 1) * size.Height / vDiv);
         }
 
@@ -661,6 +670,11 @@ namespace mixerdev5004M.Forms
             if (flags.Length == 4)
                 for (int i = 0; i < 4; i++)
                     CropWinBoxes[i].Checked = flags[i] == "1";
+            ShowCropVisibility();
+        }
+
+        private void ShowCropVisibility()
+        {
             for (int i = 0; i < 4; i++)
                 frameControlContainerOutput2.SetFrameVisible(i, CropWinBoxes[i].Checked);
         }
@@ -674,8 +688,7 @@ namespace mixerdev5004M.Forms
         private void Crop_WinSel_Click(object sender, EventArgs e)
         {
             SetReg("OUT." + cropOutput + ".VIS", Flags(CropWinBoxes));
-            for (int i = 0; i < 4; i++)
-                frameControlContainerOutput2.SetFrameVisible(i, CropWinBoxes[i].Checked);
+            ShowCropVisibility();
         }
 
         private void ShowCropWindow()
@@ -752,14 +765,9 @@ namespace mixerdev5004M.Forms
 
         private void Crop_Apply_Click(object sender, EventArgs e)
         {
-            string win = "WIN." + WinKeys[cropWin];
-            int source = GetInt(win + ".SRC");
-            if (source < 0 || source > 3)
-            {
-                MessageBox.Show("Window " + WinKeys[cropWin] + " has no source.", Text);
+            Size size;
+            if (!WindowSourceSize(cropWin, out size))
                 return;
-            }
-            Size size = SourceSize(source + 1);
             Rectangle area;
             if (!ReadCropArea(out area) || area.X < 0 || area.Y < 0 || area.Width <= 0 || area.Height <= 0
                 || area.Right > size.Width || area.Bottom > size.Height)
@@ -767,7 +775,7 @@ namespace mixerdev5004M.Forms
                 MessageBox.Show("The crop area must be whole numbers inside the " + size.Width + "x" + size.Height + " source.", Text);
                 return;
             }
-            SetReg(win + ".CROP", (Crop_Enable.Checked ? 1 : 0) + "," + area.X + "," + area.Y + "," + area.Width + "," + area.Height);
+            SetReg("WIN." + WinKeys[cropWin] + ".CROP", (Crop_Enable.Checked ? 1 : 0) + "," + area.X + "," + area.Y + "," + area.Width + "," + area.Height);
             DrawCropPreview();
         }
 
@@ -853,9 +861,8 @@ namespace mixerdev5004M.Forms
             SetReg("NET.DHCP", IP_MODE_Static.Checked ? 0 : 1);
             if (!IP_MODE_Static.Checked)
                 return;
-            string[] keys = { "NET.IP", "NET.MASK", "NET.GW", "NET.DNS1", "NET.DNS2" };
-            for (int i = 0; i < keys.Length; i++)
-                SetReg(keys[i], AddressControls[i].Text);
+            for (int i = 0; i < AddressKeys.Length; i++)
+                SetReg(AddressKeys[i], AddressControls[i].Text);
         }
 
         private void button1_Click(object sender, EventArgs e)
