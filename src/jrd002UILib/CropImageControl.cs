@@ -13,6 +13,7 @@ namespace jrd002UILib.Objects
         public CropImageControl()
         {
             DoubleBuffered = true;
+            ResizeRedraw = true;
         }
 
         /// <summary>Cells count from 1; start and end cells are both included.</summary>
