@@ -1986,7 +1986,7 @@ namespace mixerdev5004M.Forms
             this.buttonBackgroundDelete.TabIndex = 108;
             this.buttonBackgroundDelete.Text = "Delete";
             this.buttonBackgroundDelete.UseVisualStyleBackColor = true;
-            this.buttonBackgroundDelete.Click += new System.EventHandler(this.buttonBackgroundLoad_Click);
+            this.buttonBackgroundDelete.Click += new System.EventHandler(this.buttonBackgroundDelete_Click);
             // 
             // comboBoxBackground
             // 

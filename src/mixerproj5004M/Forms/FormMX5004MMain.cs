@@ -575,7 +575,7 @@ namespace mixerdev5004M.Forms
             buttonBackgroundApply_Click(sender, e);
         }
 
-        private void buttonBackgroundLoad_Click(object sender, EventArgs e)
+        private void buttonBackgroundDelete_Click(object sender, EventArgs e)
         {
             int picture = comboBoxBackground.SelectedIndex + 1;
             if (MessageBox.Show("Delete Picture " + picture + " from the device?", Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
